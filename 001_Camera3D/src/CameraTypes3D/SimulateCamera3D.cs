@@ -1,0 +1,274 @@
+/*
+ * Replays recorded 3D camera frames from a folder of .cam files as a camera output. Every load
+ * goes through openLidar, which advances the shared frame index, deserializes the file, zeroes
+ * points beyond filterX, rotates and shifts the rest, refreshes metadata and calls Output. The
+ * utilities and panel buttons adjust frame before that call, and a background thread repeats it
+ * every 100 ms while auto is set.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using FairyView;
+using FundamentalLib.Utilities.IO;
+using Medulla.Types;
+using MDCS.SensorProtocols;
+
+namespace Camera3D.CameraTypes3D
+{
+    public class SimulateCamera3D : Camera3DIOObject
+    {
+        [IOObjectMonitor]
+        public long cachedTick = 0;
+
+        [IOObjectMonitor]
+        public string fname = "?";
+        public int    filterX = 999999;
+        private string[] fnlist;
+        private bool    pickingFolder;
+        private Camera3DFrameData replay;
+
+
+        [IOObjectMonitor]
+        public bool auto;
+
+        public SimulateCamera3D()
+        {
+            // Runs an endless loop that checks auto about every 100 ms, so automatic playback
+            // advances at most about ten frames per second.
+            var t = new Thread(() =>
+            {
+                while (true)
+                {
+                    if (auto)
+                    {
+                        openLidar();
+                    }
+
+                    Thread.Sleep(100);
+                }
+            });
+
+            t.Start();
+        }
+
+
+        [IOObjectUtility]
+        public void next()
+        {
+            openLidar();
+        }
+
+        [IOObjectUtility]
+        public void again()
+        {
+            // openLidar increments frame first, so stepping back one reloads the current file:
+            // frame 5 becomes 4, then 5 again.
+            frame--;
+            openLidar();
+        }
+
+        [IOObjectUtility]
+        public void prev()
+        {
+            // Stepping back two nets one step back after the increment, so frame 5 loads 4; from
+            // frame 0 it reaches -1 and clamps to 0.
+            frame -= 2;
+            openLidar();
+        }
+
+        private FairyView.Panel control;
+
+        public override void OpenView()
+        {
+            base.OpenView();
+
+            if (control != null)
+            {
+                control.BringToFront();
+                return;
+            }
+
+            control = GUI.PromptPanel(az);
+        }
+
+        public override void CloseView()
+        {
+            base.CloseView();
+            control?.Exit();
+            control = null;
+        }
+
+
+        private void openLidar()
+        {
+            if (fnlist == null || fnlist.Length == 0)
+            {
+                return;
+            }
+
+            // frame always moves forward by one here, and callers pre-adjust it. Past the last
+            // file it wraps to 0, so with 3 files frame 2 becomes 3 and index 0 is loaded.
+            frame++;
+            if (frame < 0)
+            {
+                frame = 0;
+            }
+
+            if (fnlist.Length <= frame)
+            {
+                frame = 0;
+            }
+
+            fname = fnlist[(int)frame];
+            var bytes = File.ReadAllBytes(fnlist[(int)frame]);
+            // On a bad file, fname and frame have already moved, but the previous points and
+            // metadata stay as they were and Output is not called.
+            if (!Camera3DWire.TryDeserialize(bytes, out replay))
+            {
+                Console.WriteLine($"[SimulateCamera3D] {Name} bad .cam file: {fname}");
+                return;
+            }
+
+            var d = replay;
+            CaptureMetadata = Camera3DRecord.ReadMetadata(bytes);
+            scanC = d.Tick;
+
+            var s = d.Points;
+            var p = new CameraPoint3D[d.PointCount];
+            for (var i = 0; i < p.Length; i++)
+            {
+                var S = s[i];
+                // Points with X above filterX get depth 0 and zero coordinates; after the
+                // transform they sit at (BiasX, BiasY, BiasZ), but their zero depth keeps them out
+                // of ValidPointCount.
+                if (S.X > filterX) { S.depth = 0; S.X = S.Y = S.Z = 0; }
+                // Applies the row-major 3x3 RotationMatrix and then adds the bias. With an
+                // identity matrix and BiasX 10, an X of 1 becomes 11.
+                p[i] = new CameraPoint3D
+                {
+                    X = RotationMatrix[0] * S.X + RotationMatrix[1] * S.Y + RotationMatrix[2] * S.Z + BiasX,
+                    Y = RotationMatrix[3] * S.X + RotationMatrix[4] * S.Y + RotationMatrix[5] * S.Z + BiasY,
+                    Z = RotationMatrix[6] * S.X + RotationMatrix[7] * S.Y + RotationMatrix[8] * S.Z + BiasZ,
+                    intensity = S.intensity, r = S.r, g = S.g, b = S.b, depth = S.depth
+                };
+            }
+
+            // 快照多平面資料
+            width       = d.Width;
+            height      = d.Height;
+            // Clone gives extraPlanes its own array object; an empty plane list becomes null.
+            extraPlanes = d.Planes.Length > 0 ? (Camera3DPlane[])d.Planes.Clone() : null;
+
+            cachedPoints = p;
+
+            // 轉換後重新計算 XYZ 相關 metadata
+            if (CaptureMetadata?.HasXyz == true)
+            {
+                // The coordinate frame label changes only when an angle or bias is nonzero or a
+                // recorded point exceeds filterX; otherwise the recorded label is kept.
+                bool xfm = Yaw != 0 || Pitch != 0 || Roll != 0 || BiasX != 0 || BiasY != 0 || BiasZ != 0 ||
+                           d.Points.Any(p => p.X > filterX);
+                CaptureMetadata = CaptureMetadata with
+                {
+                    ValidPointCount = p.Count(p => p.depth > 0 && float.IsFinite(p.X) &&
+                                                          float.IsFinite(p.Y) && float.IsFinite(p.Z)),
+                    CoordinateFrame = xfm ? "replay-transformed" : CaptureMetadata.CoordinateFrame
+                };
+            }
+
+            Output();
+        }
+
+        [IOObjectUtility]
+        public void switch_auto_next()
+        {
+            auto = !auto;
+        }
+
+
+        [IOObjectUtility]
+        public void reset()
+        {
+            frame = 0;
+        }
+
+        public void SetX(int    x)
+        {
+            filterX = x;
+        }
+
+
+        private bool pick(CameraPoint3D p) => p.X > filterX;
+
+        private void az(PanelBuilder pb)
+        {
+            pb.Panel.ShowTitle("Camera3D Simulator - " + Name);
+            FairyViewLayout.DockControl(pb.Panel);
+
+            if (pb.Closing())
+            {
+                control = null;
+                pb.Panel.Exit();
+                return;
+            }
+
+            if (pb.ButtonGroup("", new[] { "init", "next", "again", "prev", "reset" }, out var b))
+            {
+                if (b == 0)
+                {
+                    pickingFolder = true;
+                }
+                else if (b == 1)
+                {
+                    openLidar();
+                }
+                else if (b == 2)
+                {
+                    frame -= 1;
+                    openLidar();
+                }
+                else if (b == 3)
+                {
+                    frame -= 2;
+                    openLidar();
+                }
+                else if (b == 4)
+                {
+                    frame = 0;
+                }
+            }
+
+
+            // pickingFolder is cleared only when a folder is chosen, so the folder prompt keeps
+            // being offered until then.
+            if (pickingFolder && pb.SelectFolder("Select the folder containing Camera3D data.", out var folder))
+            {
+                pickingFolder = false;
+                // Gathers .cam files from all subfolders and sorts them by last write time, oldest
+                // first, which sets the playback order.
+                var fnl = Directory.GetFiles(folder, "*.cam", SearchOption.AllDirectories)
+                                   .Select(fn => new { fn, d = File.GetLastWriteTime(fn) })
+                                   .OrderBy(p => p.d)
+                                   .Select(pck => pck.fn)
+                                   .ToArray();
+
+                fnlist = fnl;
+                // Advances from the old frame value, so the file loaded need not be index 0.
+                openLidar();
+            }
+
+
+            if (fnlist?.Length > 0)
+            {
+                // Dragging sets frame directly, so the next call to openLidar shows the file after
+                // the selected one.
+                pb.DragFloat("Frame", ref frame, 1, 0, fnlist.Length - 1);
+            }
+
+
+            pb.CheckBox("Auto play", ref auto);
+        }
+
+    }
+}
