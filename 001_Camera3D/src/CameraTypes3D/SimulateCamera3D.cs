@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using FairyView;
-using FundamentalLib.Utilities.IO;
 using Medulla.Types;
 using MDCS.SensorProtocols;
 
