@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO.MemoryMappedFiles;
+using CameraTiming;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -16,15 +17,15 @@ internal sealed class CameraCaptureTimePublisher : IDisposable
     private const int EntrySize = 64;
     private const int SlotCount = 128;
     private const int Magic = 1296651331;
-    private readonly MemoryMappedFile map;
+    private readonly CaptureTimeMapping map;
     private readonly MemoryMappedViewAccessor view;
     private readonly long session = BitConverter.ToInt64(Guid.NewGuid().ToByteArray(),0) & long.MaxValue;
     private long writeSequence;
 
     public CameraCaptureTimePublisher(string cameraName)
     {
-        map = MemoryMappedFile.CreateOrOpen($@"Local\Gemini336.FrameTime.{cameraName}", HeaderSize + SlotCount * EntrySize, MemoryMappedFileAccess.ReadWrite);
-        view = map.CreateViewAccessor();
+        map = CaptureTimeMapping.CreateWriter(cameraName);
+        view = map.Map.CreateViewAccessor();
         // Magic is cleared first and written last after a barrier, so it appears only once the
         // zeroed slots, version and session are in place.
         view.Write(0, 0);

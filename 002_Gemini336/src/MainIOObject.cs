@@ -1984,12 +1984,17 @@ namespace Gemini336
         {
         }
 
+        CameraCaptureTimePublisher captureTimePublisher;
+
         void PublishCaptureTime(int sequence, ulong colorUs, ulong depthUs, ulong globalUs, DateTime medullaReadAtUtc)
         {
+            (captureTimePublisher ??= new CameraCaptureTimePublisher(configuredName)).Publish(sequence, colorUs, depthUs, globalUs, medullaReadAtUtc);
         }
 
         void ReleaseCaptureTimePublisher()
         {
+            captureTimePublisher?.Dispose();
+            captureTimePublisher = null;
         }
 
         /// <summary>
