@@ -91,8 +91,9 @@ public class SimulateCamera3DTests
         sim.prev();
         Assert.Equal(1, sim.scanC);
         sim.switch_auto_next();
-        Thread.Sleep(350);
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (sim.scanC == 1 && watch.ElapsedMilliseconds < 2000) Thread.Sleep(10);
         sim.switch_auto_next();
-        Assert.NotEqual(1, sim.scanC);
+        Assert.Equal(2, sim.scanC);
     }
 }

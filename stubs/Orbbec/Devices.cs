@@ -10,11 +10,12 @@ namespace Orbbec
     {
         static volatile string[] connected = Array.Empty<string>();
         DeviceChangedCallback? callback;
+        string[] known;
         readonly Timer poll;
 
         public Context()
         {
-            connected = ReadList();
+            known = connected = ReadList();
             poll = new Timer(_ => Poll(), null, 1000, 1000);
         }
 
@@ -33,8 +34,8 @@ namespace Orbbec
 
         void Poll()
         {
-            var before = connected;
-            var now = connected = ReadList();
+            var before = known;
+            var now = known = connected = ReadList();
             var removed = before.Except(now).ToArray();
             var added = now.Except(before).ToArray();
             if (removed.Length + added.Length > 0) callback?.Invoke(new DeviceList(removed), new DeviceList(added));
