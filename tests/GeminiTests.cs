@@ -278,6 +278,7 @@ public class GeminiTests
         Run(cam, sns[0], "qr", () =>
         {
             WaitFor(() => cam.scanC >= 1);
+            Thread.Sleep(1100); // the stand-in polls the device list once a second
             File.WriteAllLines(devices, new[] { sns[1] });
             WaitFor(() => cam.DiagUsbRemoveCount >= 1);
             WaitFor(() => cam.status.StartsWith("waiting for SN=" + sns[0]));
