@@ -86,10 +86,9 @@ namespace Orbbec
     public sealed class FalsePositiveFilter : Filter
     {
         static readonly string[] groups = { "fpebf", "fptsf", "fppaf" };
-        public FalsePositiveFilter() : base("FalsePositiveFilter", new[]
-            {
-                ("fpEdgeBleedFilterEnable", 0d, 1d, 1d, 1d), ("fpTextureSparsityFilterEnable", 0, 1, 1, 0), ("fpPatternAmbiguityFilterEnable", 0, 1, 1, 0)
-            }.Concat(from g in groups from a in new[] { "X", "Y" } from m in new[] { "Min", "Max" }
+        static readonly string[] switches = { "fpEdgeBleedFilterEnable", "fpTextureSparsityFilterEnable", "fpPatternAmbiguityFilterEnable" };
+        public FalsePositiveFilter() : base("FalsePositiveFilter",
+            switches.Select((s, i) => (s, 0d, 1d, 1d, i == 0 ? 1d : 0d)).Concat(from g in groups from a in new[] { "X", "Y" } from m in new[] { "Min", "Max" }
                      select (g + "ROI" + m + a + "Ratio", 0d, 1d, 0.01d, m == "Min" ? 0d : 1d)).ToArray()) { }
 
         public override Frame Process(Frame frame)
@@ -100,7 +99,7 @@ namespace Orbbec
             int w = (int)result.Width, h = (int)result.Height;
             for (int g = 0; g < groups.Length; g++)
             {
-                if (Values[new[] { "fpEdgeBleedFilterEnable", "fpTextureSparsityFilterEnable", "fpPatternAmbiguityFilterEnable" }[g]] != 1) continue;
+                if (Values[switches[g]] != 1) continue;
                 double R(string part) => Values[groups[g] + "ROI" + part + "Ratio"];
                 for (int y = (int)(R("MinY") * h); y < (int)(R("MaxY") * h); y++)
                     for (int x = Math.Max(1, (int)(R("MinX") * w)); x < Math.Min(w - 1, (int)(R("MaxX") * w)); x++)
