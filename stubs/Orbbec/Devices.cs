@@ -6,17 +6,17 @@ namespace Orbbec
     public delegate void DeviceChangedCallback(DeviceList removed, DeviceList added);
     public delegate void DeviceStateChangedCallback(ulong state, string message);
 
-    public sealed class Context : IDisposable
+    public sealed class Context
     {
         static volatile string[] connected = Array.Empty<string>();
         DeviceChangedCallback? callback;
         string[] known;
-        readonly Timer poll;
 
         public Context()
         {
             known = connected = ReadList();
-            poll = new Timer(_ => Poll(), null, 1000, 1000);
+            // A thread of its own, so a busy thread pool never delays the hotplug poll.
+            new Thread(() => { while (true) { Thread.Sleep(1000); Poll(); } }) { IsBackground = true, Name = "Orbbec stand-in hotplug" }.Start();
         }
 
         internal static bool IsConnected(string serial) => connected.Contains(serial);
@@ -43,7 +43,6 @@ namespace Orbbec
 
         public DeviceList QueryDeviceList() => new(connected = ReadList());
         public void SetDeviceChangedCallback(DeviceChangedCallback cb) => callback = cb;
-        public void Dispose() => poll.Dispose();
     }
 
     public sealed class DeviceList : IDisposable
