@@ -187,11 +187,12 @@ public class GeminiTests
         Assert.Equal("NoiseRemoval=False; application=FalsePositiveFilter -> SpatialAdvancedFilter -> TemporalFilter",
             FilteringWhileRunning(Camera(), sn, "DepthNoiseRemoval=Off", "DepthFalsePositive=true", "DepthSpatial=true", "DepthTemporal=true",
                 "DepthFilter.FalsePositiveFilter.fpTextureSparsityFilterEnable=1", "DepthFilter.TemporalFilter.weight=0.5"));
-        Assert.Equal("NoiseRemoval=True (preserved); application=none", FilteringWhileRunning(Camera(), sn, "DepthNoiseRemoval=Off"));
+        Assert.Equal("NoiseRemoval=False; application=none", FilteringWhileRunning(Camera(), sn, "DepthNoiseRemoval=Off"));
+        Assert.Equal("NoiseRemoval=True (preserved); application=none", FilteringWhileRunning(Camera(), sn));
         Assert.Equal("NoiseRemoval=True; min_diff=70; max_size=480; application=none",
             FilteringWhileRunning(Camera(), sn, "DepthNoiseRemoval=On", "DepthFilter.NoiseRemovalFilter.min_diff=70"));
         Assert.Equal("NoiseRemoval=True (preserved); application=SpatialAdvancedFilter",
-            FilteringWhileRunning(Camera(), sn, "DepthNoiseRemoval=Off", "DepthSpatial=true"));
+            FilteringWhileRunning(Camera(), sn, "DepthNoiseRemoval=Preserve", "DepthSpatial=true"));
 
         var cam = Camera();
         File.WriteAllLines(Ini(cam), new[] { "DepthSpatial=true", "DepthFilter.SpatialAdvancedFilter.magnitude=2.5" });

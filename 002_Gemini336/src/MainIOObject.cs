@@ -983,10 +983,10 @@ namespace Gemini336
             try
             {
                 string noiseResult;
-                // With noise removal off and the false-positive filter off, the device's noise
+                // With noise removal preserved and the false-positive filter off, the device's noise
                 // setting is left untouched and only reported. In every other case it is set
                 // explicitly and restored on release.
-                if (depthFilterSettings.Noise == NoiseRemovalMode.Off && !depthFilterSettings.FalsePositive)
+                if (depthFilterSettings.Noise == NoiseRemovalMode.Preserve && !depthFilterSettings.FalsePositive)
                 {
                     try { bool enabled = selectedDevice.GetBoolProperty(NoiseEnabled); noiseResult = enabled + " (preserved)"; }
                     catch (Exception ex) { noiseResult = "unknown (preserved): " + ex.Message; }
