@@ -65,10 +65,11 @@ public class SimulateCamera3DTests
     [Fact]
     public void UtilitiesFilterRotateAndShiftThePoints()
     {
+        var root = Folder();
         var sim = new SimulateCamera3D { Name = Shared.UniqueName("sim") };
         sim.OpenView();
         Press("init");
-        GUI.Send(new PanelInput(InputKind.Pick, Folder()));
+        GUI.Send(new PanelInput(InputKind.Pick, root));
         sim.CloseView();
         sim.reset();
         sim.next();
@@ -95,5 +96,46 @@ public class SimulateCamera3DTests
         while (sim.scanC == 1 && watch.ElapsedMilliseconds < 2000) Thread.Sleep(10);
         sim.switch_auto_next();
         Assert.Equal(2, sim.scanC);
+
+        // Auto play reports a file whose metadata no longer matches its frame and goes on.
+        var z = File.ReadAllBytes(Path.Combine(root, "a/z.cam"));
+        z[8]++;
+        File.WriteAllBytes(Path.Combine(root, "a/z.cam"), z);
+        var log = Shared.Console(() =>
+        {
+            sim.switch_auto_next();
+            watch.Restart();
+            while (sim.scanC != 1 && watch.ElapsedMilliseconds < 3000) Thread.Sleep(10);
+            sim.switch_auto_next();
+        });
+        Assert.Equal(1, sim.scanC);
+        Assert.Contains("cannot load " + Path.Combine(root, "a/z.cam"), log);
+    }
+
+    [Fact]
+    public void AutoPlayAndNextTakeTurns()
+    {
+        var root = Path.Combine(Path.GetTempPath(), Shared.UniqueName("turns"));
+        Directory.CreateDirectory(root);
+        for (int i = 0; i < 4; i++)
+            File.WriteAllBytes(Path.Combine(root, $"f{i}.cam"), Shared.Cam(i + 1, Shared.Points(20000), 200, 100,
+                new CameraFrameMetadata { FrameSequence = i + 1, HasXyz = true }));
+        var sim = new SimulateCamera3D { Name = Shared.UniqueName("sim") };
+        sim.OpenView();
+        Press("init");
+        GUI.Send(new PanelInput(InputKind.Pick, root));
+        sim.CloseView();
+
+        // Loads that overlap mix one file's metadata with another's frame, which Output refuses.
+        int failures = 0;
+        var log = Shared.Console(() =>
+        {
+            sim.switch_auto_next();
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 1500) { try { sim.next(); } catch (ArgumentException) { failures++; } }
+            sim.switch_auto_next();
+        });
+        Assert.Equal(0, failures);
+        Assert.DoesNotContain("cannot load", log);
     }
 }

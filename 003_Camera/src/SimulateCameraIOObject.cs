@@ -47,6 +47,9 @@ namespace Camera
         ImageStream? _preview = null;
         IntPtr rawPtr;
         private SharedMemory? sharedObject;
+        // Held around each load, folder change and preview removal, so auto play and the panel
+        // take turns.
+        readonly object imageLock = new object();
 
         public SimulateCameraIOObject()
         {
@@ -54,10 +57,12 @@ namespace Camera
             new Thread(() =>
             {
                 // As a background thread this loop does not keep the process alive; LoadNextImage
-                // therefore runs from this thread as well as from the panel.
+                // runs from this thread as well as from the panel, and a file that fails to load is
+                // reported and skipped.
                 while (true)
                 {
-                    if (auto) LoadNextImage();
+                    try { if (auto) lock (imageLock) LoadNextImage(); }
+                    catch (Exception e) { Console.WriteLine($"[SimulateCamera] {Name} cannot load {fname}: {e.Message}"); }
                     Thread.Sleep(40); // ~25 FPS
                 }
             })
@@ -81,11 +86,9 @@ namespace Camera
         {
             control?.Exit();
             control = null;
-            _preview?.Remove();
-            _preview = null;
-            // Stops LoadNextImage from building preview frames, while shared-memory writes
-            // continue as frames advance.
-            _visualizing = false;
+            // Stops LoadNextImage from building preview frames until a folder is loaded again,
+            // while shared-memory writes continue as frames advance.
+            lock (imageLock) { _preview?.Remove(); _preview = null; _visualizing = false; }
         }
 
         private void InitializeWithFirstImage()
@@ -93,8 +96,8 @@ namespace Camera
             // Update info about input size
             using (Image loaded = Image.FromFile(fnlist[0]))
             {
-                // The first file's size is used for every later frame, so all files are expected
-                // to share it.
+                // The first file's size is used for every later frame; LoadNextImage scales each
+                // file to it.
                 inWidth = loaded.Width;
                 inHeight = loaded.Height;
                 isColor = true;
@@ -104,6 +107,7 @@ namespace Camera
 
                 _preview?.Remove();
                 _preview = new ImageStream("rgb_" + Name, inWidth, inHeight) { Codec = ImageStream.CodecType.JPEG };
+                _visualizing = true;
 
                 // Publishes a frame at once; because the index increments first, a frame value of
                 // 0 shows the second file, or the first when only one exists.
@@ -127,7 +131,7 @@ namespace Camera
 
             using (Image loaded = Image.FromFile(fname))
             {
-                using (Bitmap bitmap = new Bitmap(loaded))
+                using (Bitmap bitmap = new Bitmap(loaded, inWidth, inHeight))
                 {
                     // Three bytes per pixel in R, G, B order, rows top to bottom; for 640x480, len
                     // is 921,600.
@@ -230,9 +234,9 @@ namespace Camera
             if (pb.ButtonGroup("", new[] { "init", "next", "again", "prev", "reset" }, out int click))
             {
                 if (click == 0) pickingFolder = true;
-                else if (click == 1) LoadNextImage();
-                else if (click == 2) { frame--; LoadNextImage(); }
-                else if (click == 3) { frame -= 2; LoadNextImage(); }
+                else if (click == 1) lock (imageLock) LoadNextImage();
+                else if (click == 2) lock (imageLock) { frame--; LoadNextImage(); }
+                else if (click == 3) lock (imageLock) { frame -= 2; LoadNextImage(); }
                 else if (click == 4) { frame = 0; }
             }
 
@@ -250,12 +254,15 @@ namespace Camera
                     .OrderBy(p => p.d)
                     .Select(pck => pck.fn)
                     .ToArray();
-                this.fnlist = files;
+                lock (imageLock)
+                {
+                    this.fnlist = files;
 
-                // An empty folder leaves the old shared memory and preview in place, but loading
-                // stops because LoadNextImage returns on an empty list.
-                if (fnlist.Length > 0)
-                    InitializeWithFirstImage();
+                    // An empty folder leaves the old shared memory and preview in place, but loading
+                    // stops because LoadNextImage returns on an empty list.
+                    if (fnlist.Length > 0)
+                        InitializeWithFirstImage();
+                }
             }
 
             pb.CheckBox("Auto play", ref auto);

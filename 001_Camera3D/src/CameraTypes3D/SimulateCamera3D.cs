@@ -26,6 +26,9 @@ namespace Camera3D.CameraTypes3D
         private string[] fnlist;
         private bool    pickingFolder;
         private Camera3DFrameData replay;
+        // Held around each load with the frame change before it, so auto play and the buttons
+        // take turns.
+        private readonly object replayLock = new object();
 
 
         [IOObjectMonitor]
@@ -33,21 +36,24 @@ namespace Camera3D.CameraTypes3D
 
         public SimulateCamera3D()
         {
-            // Runs an endless loop that checks auto about every 100 ms, so automatic playback
-            // advances at most about ten frames per second.
+            // Runs an endless background loop that checks auto about every 100 ms, so automatic
+            // playback advances at most about ten frames per second; a file that fails to load is
+            // reported and skipped.
             var t = new Thread(() =>
             {
                 while (true)
                 {
                     if (auto)
                     {
-                        openLidar();
+                        try { lock (replayLock) openLidar(); }
+                        catch (Exception e) { Console.WriteLine($"[SimulateCamera3D] {Name} cannot load {fname}: {e.Message}"); }
                     }
 
                     Thread.Sleep(100);
                 }
             });
 
+            t.IsBackground = true;
             t.Start();
         }
 
@@ -55,7 +61,7 @@ namespace Camera3D.CameraTypes3D
         [IOObjectUtility]
         public void next()
         {
-            openLidar();
+            lock (replayLock) openLidar();
         }
 
         [IOObjectUtility]
@@ -63,8 +69,7 @@ namespace Camera3D.CameraTypes3D
         {
             // openLidar increments frame first, so stepping back one reloads the current file:
             // frame 5 becomes 4, then 5 again.
-            frame--;
-            openLidar();
+            lock (replayLock) { frame--; openLidar(); }
         }
 
         [IOObjectUtility]
@@ -72,8 +77,7 @@ namespace Camera3D.CameraTypes3D
         {
             // Stepping back two nets one step back after the increment, so frame 5 loads 4; from
             // frame 0 it reaches -1 and clamps to 0.
-            frame -= 2;
-            openLidar();
+            lock (replayLock) { frame -= 2; openLidar(); }
         }
 
         private FairyView.Panel control;
@@ -220,17 +224,15 @@ namespace Camera3D.CameraTypes3D
                 }
                 else if (b == 1)
                 {
-                    openLidar();
+                    lock (replayLock) openLidar();
                 }
                 else if (b == 2)
                 {
-                    frame -= 1;
-                    openLidar();
+                    lock (replayLock) { frame -= 1; openLidar(); }
                 }
                 else if (b == 3)
                 {
-                    frame -= 2;
-                    openLidar();
+                    lock (replayLock) { frame -= 2; openLidar(); }
                 }
                 else if (b == 4)
                 {
@@ -252,9 +254,8 @@ namespace Camera3D.CameraTypes3D
                                    .Select(pck => pck.fn)
                                    .ToArray();
 
-                fnlist = fnl;
                 // Advances from the old frame value, so the file loaded need not be index 0.
-                openLidar();
+                lock (replayLock) { fnlist = fnl; openLidar(); }
             }
 
 
