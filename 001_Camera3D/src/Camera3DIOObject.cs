@@ -89,7 +89,7 @@ namespace Camera3D {
 			if(viewer is not null) ApplyColorMode(viewer.Settings);
 		}
 		public enum Camera3dCloudColorMode { Rgb = 0, Depth = 1, Intensity = 2, Solid = 3 }
-		SharedMemory? so;
+		SharedMemory? sharedObject;
 		/// <summary>
 		/// Reused for every Output call; all its fields are overwritten before each Serialize.
 		/// </summary>
@@ -115,11 +115,11 @@ namespace Camera3D {
 
 			// Shared memory is created on the first valid frame with a fixed 64 MiB capacity and
 			// then reused.
-			if(so is null) {
+			if(sharedObject is null) {
 				Console.WriteLine("Create so named " + Name);
-				so = new(Name, Camera3DRecord.SharedMemoryCapacity);
+				sharedObject = new(Name, Camera3DRecord.SharedMemoryCapacity);
 			}
-			so.Post(bytes, false);
+			sharedObject.Post(bytes, false);
 
 			// Saving runs after posting, so a missing folder throws only after the frame is
 			// already published.
@@ -163,9 +163,9 @@ namespace Camera3D {
 		/// </summary>
 		private sealed class MedullaCamera3DSource : ICamera3DSource
 		{
-			private readonly Camera3DIOObject _o;
-			public MedullaCamera3DSource(Camera3DIOObject o) { _o = o; }
-			public string Name => _o.Name;
+			private readonly Camera3DIOObject _camera;
+			public MedullaCamera3DSource(Camera3DIOObject camera) { _camera = camera; }
+			public string Name => _camera.Name;
 			public (System.Numerics.Vector3 Position, System.Numerics.Quaternion Rotation)? Pose => null;
 
 			CameraPoint3D[]? _lastPts;
@@ -174,13 +174,13 @@ namespace Camera3D {
 			int _lastTick = int.MinValue;
 
 			public bool TryGetFrame(out Camera3DFrameView frame) {
-				var pts = _o.cachedPoints;
-				int w = _o.width, h = _o.height, tick = _o.scanC;
+				var pts = _camera.cachedPoints;
+				int w = _camera.width, h = _camera.height, tick = _camera.scanC;
 				if(pts is null || pts.Length == 0 || pts.Length != w*h) { frame = default; return false; }
 				// Splits again only for a new array or tick, so a producer must replace the array
 				// or advance scanC for the view to change.
 				if(!ReferenceEquals(pts, _lastPts) || tick != _lastTick) {
-					_view = _split.Split(pts, w, h, tick, _o.extraPlanes, new object());
+					_view = _split.Split(pts, w, h, tick, _camera.extraPlanes, new object());
 					_lastPts = pts; _lastTick = tick;
 				}
 				frame = _view!; return true;

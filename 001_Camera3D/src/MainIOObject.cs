@@ -29,9 +29,7 @@ namespace Camera3D
         {
             get
             {
-                var assembly = Assembly.GetExecutingAssembly();
-                var G        = assembly.GetName();
-                return G.Version.ToString();
+                return Assembly.GetExecutingAssembly().GetName().Version.ToString();
             }
         }
 

@@ -1,6 +1,6 @@
 /*
  * Replays recorded 3D camera frames from a folder of .cam files as a camera output. Every load
- * goes through openLidar, which advances the shared frame index, deserializes the file, zeroes
+ * goes through LoadNextFrame, which advances the shared frame index, deserializes the file, zeroes
  * points beyond filterX, rotates and shifts the rest, refreshes metadata and calls Output. The
  * utilities and panel buttons adjust frame before that call, and a background thread repeats it
  * every 100 ms while auto is set.
@@ -45,7 +45,7 @@ namespace Camera3D.CameraTypes3D
                 {
                     if (auto)
                     {
-                        try { lock (replayLock) openLidar(); }
+                        try { lock (replayLock) LoadNextFrame(); }
                         catch (Exception e) { Console.WriteLine($"[SimulateCamera3D] {Name} cannot load {fname}: {e.Message}"); }
                     }
 
@@ -61,15 +61,15 @@ namespace Camera3D.CameraTypes3D
         [IOObjectUtility]
         public void next()
         {
-            lock (replayLock) openLidar();
+            lock (replayLock) LoadNextFrame();
         }
 
         [IOObjectUtility]
         public void again()
         {
-            // openLidar increments frame first, so stepping back one reloads the current file:
+            // LoadNextFrame increments frame first, so stepping back one reloads the current file:
             // frame 5 becomes 4, then 5 again.
-            lock (replayLock) { frame--; openLidar(); }
+            lock (replayLock) { frame--; LoadNextFrame(); }
         }
 
         [IOObjectUtility]
@@ -77,7 +77,7 @@ namespace Camera3D.CameraTypes3D
         {
             // Stepping back two nets one step back after the increment, so frame 5 loads 4; from
             // frame 0 it reaches -1 and clamps to 0.
-            lock (replayLock) { frame -= 2; openLidar(); }
+            lock (replayLock) { frame -= 2; LoadNextFrame(); }
         }
 
         private FairyView.Panel control;
@@ -92,7 +92,7 @@ namespace Camera3D.CameraTypes3D
                 return;
             }
 
-            control = GUI.PromptPanel(az);
+            control = GUI.PromptPanel(BuildView);
         }
 
         public override void CloseView()
@@ -103,7 +103,7 @@ namespace Camera3D.CameraTypes3D
         }
 
 
-        private void openLidar()
+        private void LoadNextFrame()
         {
             if (fnlist == null || fnlist.Length == 0)
             {
@@ -133,50 +133,48 @@ namespace Camera3D.CameraTypes3D
                 return;
             }
 
-            var d = replay;
             CaptureMetadata = Camera3DRecord.ReadMetadata(bytes);
-            scanC = d.Tick;
+            scanC = replay.Tick;
 
-            var s = d.Points;
-            var p = new CameraPoint3D[d.PointCount];
-            for (var i = 0; i < p.Length; i++)
+            var points = new CameraPoint3D[replay.PointCount];
+            for (var i = 0; i < points.Length; i++)
             {
-                var S = s[i];
+                var recorded = replay.Points[i];
                 // Points with X above filterX get depth 0 and zero coordinates; after the
                 // transform they sit at (BiasX, BiasY, BiasZ), but their zero depth keeps them out
                 // of ValidPointCount.
-                if (S.X > filterX) { S.depth = 0; S.X = S.Y = S.Z = 0; }
+                if (recorded.X > filterX) { recorded.depth = 0; recorded.X = recorded.Y = recorded.Z = 0; }
                 // Applies the row-major 3x3 RotationMatrix and then adds the bias. With an
                 // identity matrix and BiasX 10, an X of 1 becomes 11.
-                p[i] = new CameraPoint3D
+                points[i] = new CameraPoint3D
                 {
-                    X = RotationMatrix[0] * S.X + RotationMatrix[1] * S.Y + RotationMatrix[2] * S.Z + BiasX,
-                    Y = RotationMatrix[3] * S.X + RotationMatrix[4] * S.Y + RotationMatrix[5] * S.Z + BiasY,
-                    Z = RotationMatrix[6] * S.X + RotationMatrix[7] * S.Y + RotationMatrix[8] * S.Z + BiasZ,
-                    intensity = S.intensity, r = S.r, g = S.g, b = S.b, depth = S.depth
+                    X = RotationMatrix[0] * recorded.X + RotationMatrix[1] * recorded.Y + RotationMatrix[2] * recorded.Z + BiasX,
+                    Y = RotationMatrix[3] * recorded.X + RotationMatrix[4] * recorded.Y + RotationMatrix[5] * recorded.Z + BiasY,
+                    Z = RotationMatrix[6] * recorded.X + RotationMatrix[7] * recorded.Y + RotationMatrix[8] * recorded.Z + BiasZ,
+                    intensity = recorded.intensity, r = recorded.r, g = recorded.g, b = recorded.b, depth = recorded.depth
                 };
             }
 
             // 快照多平面資料
-            width       = d.Width;
-            height      = d.Height;
+            width       = replay.Width;
+            height      = replay.Height;
             // Clone gives extraPlanes its own array object; an empty plane list becomes null.
-            extraPlanes = d.Planes.Length > 0 ? (Camera3DPlane[])d.Planes.Clone() : null;
+            extraPlanes = replay.Planes.Length > 0 ? (Camera3DPlane[])replay.Planes.Clone() : null;
 
-            cachedPoints = p;
+            cachedPoints = points;
 
             // 轉換後重新計算 XYZ 相關 metadata
             if (CaptureMetadata?.HasXyz == true)
             {
                 // The coordinate frame label changes only when an angle or bias is nonzero or a
                 // recorded point exceeds filterX; otherwise the recorded label is kept.
-                bool xfm = Yaw != 0 || Pitch != 0 || Roll != 0 || BiasX != 0 || BiasY != 0 || BiasZ != 0 ||
-                           d.Points.Any(p => p.X > filterX);
+                bool transformed = Yaw != 0 || Pitch != 0 || Roll != 0 || BiasX != 0 || BiasY != 0 || BiasZ != 0 ||
+                                   replay.Points.Any(p => p.X > filterX);
                 CaptureMetadata = CaptureMetadata with
                 {
-                    ValidPointCount = p.Count(p => p.depth > 0 && float.IsFinite(p.X) &&
-                                                          float.IsFinite(p.Y) && float.IsFinite(p.Z)),
-                    CoordinateFrame = xfm ? "replay-transformed" : CaptureMetadata.CoordinateFrame
+                    ValidPointCount = points.Count(p => p.depth > 0 && float.IsFinite(p.X) &&
+                                                               float.IsFinite(p.Y) && float.IsFinite(p.Z)),
+                    CoordinateFrame = transformed ? "replay-transformed" : CaptureMetadata.CoordinateFrame
                 };
             }
 
@@ -204,7 +202,7 @@ namespace Camera3D.CameraTypes3D
 
         private bool pick(CameraPoint3D p) => p.X > filterX;
 
-        private void az(PanelBuilder pb)
+        private void BuildView(PanelBuilder pb)
         {
             pb.Panel.ShowTitle("Camera3D Simulator - " + Name);
             FairyViewLayout.DockControl(pb.Panel);
@@ -216,25 +214,25 @@ namespace Camera3D.CameraTypes3D
                 return;
             }
 
-            if (pb.ButtonGroup("", new[] { "init", "next", "again", "prev", "reset" }, out var b))
+            if (pb.ButtonGroup("", new[] { "init", "next", "again", "prev", "reset" }, out var click))
             {
-                if (b == 0)
+                if (click == 0)
                 {
                     pickingFolder = true;
                 }
-                else if (b == 1)
+                else if (click == 1)
                 {
-                    lock (replayLock) openLidar();
+                    lock (replayLock) LoadNextFrame();
                 }
-                else if (b == 2)
+                else if (click == 2)
                 {
-                    lock (replayLock) { frame -= 1; openLidar(); }
+                    lock (replayLock) { frame -= 1; LoadNextFrame(); }
                 }
-                else if (b == 3)
+                else if (click == 3)
                 {
-                    lock (replayLock) { frame -= 2; openLidar(); }
+                    lock (replayLock) { frame -= 2; LoadNextFrame(); }
                 }
-                else if (b == 4)
+                else if (click == 4)
                 {
                     frame = 0;
                 }
@@ -248,21 +246,21 @@ namespace Camera3D.CameraTypes3D
                 pickingFolder = false;
                 // Gathers .cam files from all subfolders and sorts them by last write time, oldest
                 // first, which sets the playback order.
-                var fnl = Directory.GetFiles(folder, "*.cam", SearchOption.AllDirectories)
+                var files = Directory.GetFiles(folder, "*.cam", SearchOption.AllDirectories)
                                    .Select(fn => new { fn, d = File.GetLastWriteTime(fn) })
                                    .OrderBy(p => p.d)
                                    .Select(pck => pck.fn)
                                    .ToArray();
 
                 // Advances from the old frame value, so the file loaded need not be index 0.
-                lock (replayLock) { fnlist = fnl; openLidar(); }
+                lock (replayLock) { fnlist = files; LoadNextFrame(); }
             }
 
 
             if (fnlist?.Length > 0)
             {
-                // Dragging sets frame directly, so the next call to openLidar shows the file after
-                // the selected one.
+                // Dragging sets frame directly, so the next call to LoadNextFrame shows the file
+                // after the selected one.
                 pb.DragFloat("Frame", ref frame, 1, 0, fnlist.Length - 1);
             }
 
