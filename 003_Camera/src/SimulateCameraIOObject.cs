@@ -135,7 +135,7 @@ namespace Camera
                 {
                     // Three bytes per pixel in R, G, B order, rows top to bottom; for 640x480, len
                     // is 921,600.
-                    byte[] imageData = new byte[inWidth * inHeight * (3)];
+                    byte[] imageData = new byte[inWidth * inHeight * 3];
                     int len = imageData.Length;
 
                     // Obter os pixels da bitmap
@@ -252,7 +252,7 @@ namespace Camera
                     .Where(f => f.EndsWith(".jpg") || f.EndsWith(".png") || f.EndsWith(".bmp"))
                     .Select(fn => new { fn, d = File.GetLastWriteTime(fn) })
                     .OrderBy(p => p.d)
-                    .Select(pck => pck.fn)
+                    .Select(p => p.fn)
                     .ToArray();
                 lock (imageLock)
                 {

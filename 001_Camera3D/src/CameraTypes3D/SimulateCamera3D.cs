@@ -249,7 +249,7 @@ namespace Camera3D.CameraTypes3D
                 var files = Directory.GetFiles(folder, "*.cam", SearchOption.AllDirectories)
                                    .Select(fn => new { fn, d = File.GetLastWriteTime(fn) })
                                    .OrderBy(p => p.d)
-                                   .Select(pck => pck.fn)
+                                   .Select(p => p.fn)
                                    .ToArray();
 
                 // Advances from the old frame value, so the file loaded need not be index 0.
