@@ -43,7 +43,7 @@ internal sealed class CameraCaptureTimePublisher : IDisposable
         // On call n the slot counter holds odd 2n-1 while fields change, then even 2n (1 then 2 on
         // the first call); an odd or changed counter marks a torn entry.
         long start = ++writeSequence * 2 - 1, end = start + 1;
-        view.Write(offset, end - 1);
+        view.Write(offset, start);
         Thread.MemoryBarrier();
         view.Write(offset + 8, (long)frameSequence);
         view.Write(offset + 16, colorCaptureUs);

@@ -25,7 +25,7 @@ internal static class DepthFilterFrames {
             }
             // HandleError turns a native creation error into an exception before the handle is
             // used.
-            nint address=System.IntPtr.Zero;var nativeResult=obNative.ob_create_frameset(ref address);NativeException.HandleError(address);
+            nint error=System.IntPtr.Zero;var nativeResult=obNative.ob_create_frameset(ref error);NativeException.HandleError(error);
             // If copying info or pushing a frame fails, the partly built frameset is disposed
             // before the exception is rethrown.
             var result=new Frameset(nativeResult);try{source.CopyInfo(result);result.PushFrame(color);result.PushFrame(current);return result;}catch{result.Dispose();throw;}

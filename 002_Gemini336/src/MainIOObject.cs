@@ -131,8 +131,7 @@ namespace Gemini336
                 if (alignmentDiagnostics != null && !alignmentDiagnostics.IsCompleted)
                     throw new InvalidOperationException("Previous diagnostics are still recording/draining; check status.");
                 alignmentDiagnostics = new AlignmentDiagnosticWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                    "Gemini336-alignment-diagnostics"), configuredName, deviceSerialNumber, LogRestart,
-                    nullStreakEarlyWarn, null);
+                    "Gemini336-alignment-diagnostics"), configuredName, deviceSerialNumber, LogRestart);
                 diagnosticSettingsAtStart = ReadDiagnosticColorSettings();
                 nextAlignmentDiagnosticMs = 0;
                 LogRestart("ALIGNMENT DIAGNOSTIC armed: SN=" + deviceSerialNumber +
@@ -563,7 +562,7 @@ namespace Gemini336
         /// Current reconnect wait, doubled after each failed connect up to reconnectBackoffMaxMs:
         /// 2000, 4000, 8000, 15000, 15000 and so on. It is reset to the initial value on success.
         /// </summary>
-        int reconnectBackoffMs = 2000;
+        int reconnectBackoffMs = reconnectBackoffInitialMs;
         int consecutiveReconnectFails;
         /// <summary>
         /// Pause after releasing the device during a manual or watchdog reinit, before the first
@@ -605,8 +604,8 @@ namespace Gemini336
         /// Global time and frame index of the depth frame in the current pair, set in
         /// ProcessFrameset and read by both processing paths when they build metadata.
         /// </summary>
-        ulong qrDepthGlobalUs;
-        ulong qrDepthFrameIndex;
+        ulong pairDepthGlobalUs;
+        ulong pairDepthFrameIndex;
         DepthFilterSettings depthFilterSettings = new DepthFilterSettings();
         /// <summary>
         /// Application filters in the order they are applied. Entries are owned here and disposed
@@ -1080,10 +1079,10 @@ namespace Gemini336
                                 // Reset clears any history the filter kept before it was
                                 // configured.
                                 filter.Reset();
-                                var json = filter.GetConfigSchemaList().Select(
+                                var configValues = filter.GetConfigSchemaList().Select(
                                     s => Marshal.PtrToStringAnsi(s.name)).Select(key => key + "=" +
                                     filter.GetConfigValue(key).ToString("G9", CultureInfo.InvariantCulture));
-                                LogRestart(configuredName + " " + name + ": enabled; " + string.Join(", ", json));
+                                LogRestart(configuredName + " " + name + ": enabled; " + string.Join(", ", configValues));
                             }
                         }
                         finally
@@ -2074,7 +2073,7 @@ namespace Gemini336
             stopRequested = true;
             stopEvent.Set();
             var thread = captureThread;
-            if (thread != null && thread != Thread.CurrentThread && !thread.Join(rejectStallWarnCooldownMs))
+            if (thread != null && thread != Thread.CurrentThread && !thread.Join(10000))
                 throw new TimeoutException("Camera is still inside an SDK call; do not start another instance for this SN.");
             status = "stopped";
         }
@@ -2331,8 +2330,8 @@ namespace Gemini336
                         float depthScale = depthFrame.GetValueScale();
                         // Math.Round rounds halves to even. Example: 1280x720 with 0% horizontal
                         // and 50% vertical gives cropX 0 and cropY 180, so the output is 1280x360.
-                        int cropX = (int)Math.Round((double)(srcWidth * GetSideTrimRatio(CropHorizontalPercent)));
-                        int cropY = (int)Math.Round((double)(srcHeight * GetSideTrimRatio(CropVerticalPercent)));
+                        int cropX = (int)Math.Round(srcWidth * GetSideTrimRatio(CropHorizontalPercent));
+                        int cropY = (int)Math.Round(srcHeight * GetSideTrimRatio(CropVerticalPercent));
                         int outWidth = srcWidth - 2 * cropX;
                         int outHeight = srcHeight - 2 * cropY;
                         if (outWidth <= 0 || outHeight <= 0)
@@ -2383,7 +2382,7 @@ namespace Gemini336
                         scanC++;
                         // Metadata records the source size and crop offsets, so the published
                         // intrinsics refer to the cropped image.
-                        CaptureMetadata = CreateMetadata(depthTsUs, colorTsUs, qrDepthGlobalUs, medullaReadAtUtc, qrDepthFrameIndex,
+                        CaptureMetadata = CreateMetadata(depthTsUs, colorTsUs, pairDepthGlobalUs, medullaReadAtUtc, pairDepthFrameIndex,
                             srcWidth, srcHeight, cropX, cropY, validPoints, depthScale, intrinsics, true);
                         cachedPoints = points;
                         // The sequence, color, depth and global times and the host read time are
@@ -2563,8 +2562,8 @@ namespace Gemini336
                 lastPairDeltaUs = alignmentColorUs >= alignmentDepthUs ? alignmentColorUs - alignmentDepthUs : alignmentDepthUs - alignmentColorUs;
                 DiagOnPairDelta(lastPairDeltaUs);
                 // Stored for the processing paths to place in metadata.
-                qrDepthGlobalUs = depthGlobal;
-                qrDepthFrameIndex = sourceDepthFrame.GetIndex();
+                pairDepthGlobalUs = depthGlobal;
+                pairDepthFrameIndex = sourceDepthFrame.GetIndex();
                 if (!IsTimestampMatched(alignmentColorUs, alignmentDepthUs))
                 {
                     lastRejectReason = "color/depth timestamp delta exceeds MaxTimestampDeltaUs";
@@ -2605,7 +2604,7 @@ namespace Gemini336
                                     // global time. Qr mode passes the color global time read at
                                     // the top of this method.
                                     if (captureMode == "tire")
-                                        ProcessAlignedPointCloud(alignedDepth, alignedColor, depthUs, colorUs, qrDepthGlobalUs, qrDepthFrameIndex, receivedAt, alignmentDepthUs, processStartTick);
+                                        ProcessAlignedPointCloud(alignedDepth, alignedColor, depthUs, colorUs, pairDepthGlobalUs, pairDepthFrameIndex, receivedAt, alignmentDepthUs, processStartTick);
                                     else
                                         ProcessRgbDepthPair(alignedColor, alignedDepth, colorUs, depthUs, colorGlobalUs, receivedAt, alignmentDepthUs, processStartTick);
                                     FinishAlignmentDiagnostic(diagnostic, alignedColor, alignedDepth, priorSequence);
